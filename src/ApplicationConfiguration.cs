@@ -5,6 +5,5 @@ internal static class ApplicationConfiguration
         // These calls must run before any form is created to take effect.
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
     }
 }

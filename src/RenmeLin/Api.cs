@@ -21,7 +21,7 @@ public sealed class Api
     {
         Http = new HttpClient(new HttpClientHandler
         {
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
             UseCookies = false,
         })
         { Timeout = TimeSpan.FromSeconds(40) };

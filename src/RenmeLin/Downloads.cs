@@ -214,8 +214,8 @@ public sealed class Downloads
             if (total > 0) j.size = total;
             j.done = have;
 
-            await using var src = await res.Content.ReadAsStreamAsync(ct);
-            await using (var dst = new FileStream(part, appending ? FileMode.Append : FileMode.Create,
+            using var src = await res.Content.ReadAsStreamAsync(ct);
+            using (var dst = new FileStream(part, appending ? FileMode.Append : FileMode.Create,
                                                   FileAccess.Write, FileShare.None, 64 * 1024))
             {
                 var buf = new byte[64 * 1024];

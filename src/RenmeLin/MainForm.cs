@@ -68,7 +68,7 @@ internal sealed class MainForm : Form {
         menu.Items.Add("Open RenmeLin", null, (_, _) => ShowMain());
         menu.Items.Add("Library", null, (_, _) => { ShowMain(); Post(new { t = "go", page = "library" }); });
         menu.Items.Add("Downloads", null, (_, _) => { ShowMain(); Post(new { t = "go", page = "downloads" }); });
-        menu.Items.Add("Check for updates and deals", null, async (_, _) => await C.Watch(ignoreMute: true));
+        menu.Items.Add("Check for updates and deals", null, async (_, _) => await C.Watch(manual: true));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Quit RenmeLin", null, (_, _) => Quit());
         _tray.Icon = AppIcon;
@@ -95,7 +95,6 @@ internal sealed class MainForm : Form {
         C.PickFolder = () => {
             using var d = new FolderBrowserDialog {
                 Description = "Where should downloads go?",
-                UseDescriptionForTitle = true,
                 ShowNewFolderButton = true,
             };
             return d.ShowDialog(this) == DialogResult.OK ? d.SelectedPath : null;

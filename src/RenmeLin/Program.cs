@@ -15,7 +15,12 @@ internal static class Program {
     /// Per-user names keep users on the same machine from sharing an instance. The SID is used when
     /// available, with the user name as a fallback.
     /// </summary>
-    private static readonly string Me = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+    private static readonly string Me = Sid() ?? Environment.UserName;
+
+    // Mono has no SIDs: WindowsIdentity.User throws there.
+    private static string? Sid() {
+        try { return WindowsIdentity.GetCurrent().User?.Value; } catch (NotImplementedException) { return null; }
+    }
     private static readonly string PipeName = "RenmeLin-ui-" + Me;
 
     [STAThread]
@@ -46,7 +51,7 @@ internal static class Program {
 
     private static void Hand(string msg) {
         try {
-            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out, PipeOptions.None);
             // Waits up to 1.5 s for the first instance.
             pipe.Connect(1500);
             using var w = new StreamWriter(pipe) { AutoFlush = true };
@@ -62,7 +67,7 @@ internal static class Program {
                     // of 200 characters or more are ignored, and a failure pauses 500 ms so the
                     // loop does not spin.
                     using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1,
-                        PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly);
+                        PipeTransmissionMode.Byte, PipeOptions.None);
                     pipe.WaitForConnection();
                     using var r = new StreamReader(pipe);
                     var line = r.ReadLine();
