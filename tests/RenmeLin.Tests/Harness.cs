@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 
@@ -62,5 +64,137 @@ internal sealed class App : IDisposable {
     public void Dispose() {
         try { if (!_p.HasExited) _p.Kill(); } catch { }
         _p.Dispose();
+    }
+}
+
+/// <summary>The store stand-in from its build output, on a free loopback port, with its own catalogue.</summary>
+internal sealed class StoreServer : IDisposable {
+    readonly Process _p;
+    internal readonly string Base;
+    internal readonly string Catalog;
+    internal static readonly HttpClient Http = new();
+
+    internal StoreServer(int rate = 0) {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Base = "http://127.0.0.1:" + port;
+        var dir = Path.Combine(Env.Home, "store-" + port);
+        Directory.CreateDirectory(dir);
+        Catalog = Path.Combine(dir, "catalog.json");
+        File.Copy(Path.Combine(Env.Root, "stubs", "Store", "catalog.json"), Catalog, true);
+        var dll = Path.Combine(Env.Root, "stubs", "Store", "bin", "Debug", "net10.0", "Store.dll");
+        _p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Base} --catalog \"{Catalog}\"" + (rate > 0 ? " --rate " + rate : "")) {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+        })!;
+        _p.OutputDataReceived += (_, _) => { };
+        _p.ErrorDataReceived += (_, _) => { };
+        _p.BeginOutputReadLine();
+        _p.BeginErrorReadLine();
+        for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100)) {
+            try { if (Http.GetAsync(Base + "/api/v2/store").Result.IsSuccessStatusCode) break; }
+            catch when (DateTime.UtcNow < until) { }
+        }
+    }
+
+    /// <summary>Edits the catalogue the store reads on every request.</summary>
+    internal void Edit(Func<string, string> change) => File.WriteAllText(Catalog, change(File.ReadAllText(Catalog)));
+
+    public void Dispose() {
+        try { _p.Kill(); } catch { }
+        _p.Dispose();
+    }
+}
+
+/// <summary>A Controller as MainForm makes it, with what it posts to the page kept as JSON lines.</summary>
+internal sealed class Session : IDisposable {
+    internal readonly Controller C;
+    internal readonly BlockingCollection<string> Posts = new();
+    int _id;
+
+    /// <summary>Starts from nothing saved, unless told to keep what an earlier session left.</summary>
+    internal Session(bool keep = false) {
+        if (!keep && Directory.Exists(Store.Dir)) Directory.Delete(Store.Dir, true);
+        C = new Controller();
+        C.Post += o => Posts.Add(JsonSerializer.Serialize(o));
+    }
+
+    /// <summary>Sends an op as the page does and returns its reply.</summary>
+    internal async Task<JsonElement> Call(string op, object? args = null) {
+        var id = (++_id).ToString();
+        await C.Handle(id, op, args == null ? default : JsonSerializer.SerializeToElement(args));
+        return Json(await Next(l => l.StartsWith("{\"type\":\"reply\",\"id\":\"" + id + "\"")));
+    }
+
+    /// <summary>The reply's data, after checking that it succeeded.</summary>
+    internal async Task<JsonElement> Ok(string op, object? args = null) {
+        var r = await Call(op, args);
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        return r.GetProperty("data");
+    }
+
+    internal Task<string> Next(Func<string, bool> want, int seconds = 30) => Env.Next(Posts, want, seconds);
+    internal static JsonElement Json(string s) => JsonDocument.Parse(s).RootElement;
+
+    /// <summary>Points the app at the store, as the Settings page does.</summary>
+    internal Task<JsonElement> Connect(StoreServer store) => Ok("server", new { address = store.Base });
+
+    /// <summary>The device flow: start, open the link the app shows, and wait for the app's poll.</summary>
+    internal async Task SignIn() {
+        await Ok("signin");
+        var state = Json(await Next(l => l.Contains("\"signin\":{\"code\"")));
+        var url = state.GetProperty("signin").GetProperty("url").GetString()!;
+        (await StoreServer.Http.GetAsync(url)).EnsureSuccessStatusCode();
+        await Next(l => l == "{\"type\":\"signedIn\"}");
+    }
+
+    public void Dispose() => C.Shutdown();
+}
+
+/// <summary>
+/// The window in this process on its own UI thread, with the WebView2 stand-in's standard input and
+/// output turned into queues, so a test can be the page.
+/// </summary>
+internal sealed class Window : TextReader {
+    static readonly BlockingCollection<string> In = new();
+    internal static readonly BlockingCollection<string> Out = new();
+    internal MainForm Form = null!;
+
+    static Window() {
+        Console.SetIn(new Window());
+        Console.SetOut(new Lines());
+    }
+
+    /// <summary>Runs body on the UI thread, as the window's own handlers run.</summary>
+    internal void Ui(Action body) => Form.Invoke(body);
+    internal static void Send(string json) => In.Add(json);
+    internal static Task<string> Next(Func<string, bool> want) => Env.Next(Out, want);
+    public override string? ReadLine() => In.Take();
+
+    /// <summary>Starts Program.Main itself when given args, else a MainForm as Main makes it.</summary>
+    internal static Window Run(string[]? args = null) {
+        var w = new Window();
+        var t = new Thread(() => {
+            if (args != null) typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args });
+            else { ApplicationConfiguration.Initialize(); Application.Run(w.Form = new MainForm(false)); }
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        for (var until = DateTime.UtcNow.AddSeconds(30); w.Form == null; Thread.Sleep(50)) {
+            if (Application.OpenForms.Count > 0) w.Form = (MainForm)Application.OpenForms[0];
+            if (DateTime.UtcNow > until) throw new TimeoutException("No window.");
+        }
+        while (!w.Form.IsHandleCreated) Thread.Sleep(50);
+        return w;
+    }
+
+    sealed class Lines : TextWriter {
+        readonly System.Text.StringBuilder _line = new();
+        public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
+        public override void Write(char c) {
+            if (c == '\n') { Out.Add(_line.ToString().TrimEnd('\r')); _line.Clear(); }
+            else _line.Append(c);
+        }
     }
 }
