@@ -20,6 +20,14 @@ internal static class Env {
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        // The shell stand-in, as the README's start command puts it first.
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    internal static int FreePort() {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        try { return ((System.Net.IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
     }
 
     static string FindRoot() {
@@ -28,19 +36,34 @@ internal static class Env {
         return d;
     }
 
-    /// <summary>Reads lines as they come, so a test can wait for the one it needs.</summary>
-    internal static async Task<string> Next(BlockingCollection<string> lines, Func<string, bool> want, int seconds = 30) {
+}
+
+/// <summary>
+/// Lines as they come; a test takes the first that it wants and leaves the rest for later, so a
+/// notice posted before a reply is still there after the reply is taken.
+/// </summary>
+internal sealed class Lines {
+    readonly List<string> _l = new();
+
+    internal void Add(string line) { lock (_l) { _l.Add(line); Monitor.PulseAll(_l); } }
+
+    internal Task<string> Next(Func<string, bool> want, int seconds = 30) => Task.Run(() => {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < until)
-            if (lines.TryTake(out var line, 200) && want(line)) return line;
-        throw new TimeoutException("No matching line came.");
-    }
+        lock (_l)
+            for (; ; ) {
+                var i = _l.FindIndex(l => want(l));
+                if (i >= 0) { var line = _l[i]; _l.RemoveAt(i); return line; }
+                var left = until - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero) throw new TimeoutException("No matching line came.");
+                Monitor.Wait(_l, left);
+            }
+    });
 }
 
 /// <summary>The built program, started as the README starts it, under the WebView2 stand-in.</summary>
 internal sealed class App : IDisposable {
     readonly Process _p;
-    internal readonly BlockingCollection<string> Out = new();
+    internal readonly Lines Out = new();
 
     internal App(string home, params string[] args) {
         var si = new ProcessStartInfo("mono", "src/bin/Debug/net48/RenmeLin.exe " + string.Join(" ", args)) {
@@ -49,7 +72,6 @@ internal sealed class App : IDisposable {
         };
         si.EnvironmentVariables["HOME"] = home;
         si.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
-        si.EnvironmentVariables["PATH"] = Path.Combine(Env.Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         _p = Process.Start(si)!;
         _p.OutputDataReceived += (_, e) => { if (e.Data != null) Out.Add(e.Data); };
         _p.ErrorDataReceived += (_, e) => { if (e.Data != null) Out.Add(e.Data); };
@@ -58,7 +80,7 @@ internal sealed class App : IDisposable {
     }
 
     internal void Send(string json) { _p.StandardInput.WriteLine(json); _p.StandardInput.Flush(); }
-    internal Task<string> Next(Func<string, bool> want, int seconds = 30) => Env.Next(Out, want, seconds);
+    internal Task<string> Next(Func<string, bool> want, int seconds = 30) => Out.Next(want, seconds);
     internal bool Exited(int ms) => _p.WaitForExit(ms);
 
     public void Dispose() {
@@ -75,10 +97,7 @@ internal sealed class StoreServer : IDisposable {
     internal static readonly HttpClient Http = new();
 
     internal StoreServer(int rate = 0) {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var port = Env.FreePort();
         Base = "http://127.0.0.1:" + port;
         var dir = Path.Combine(Env.Home, "store-" + port);
         Directory.CreateDirectory(dir);
@@ -110,7 +129,7 @@ internal sealed class StoreServer : IDisposable {
 /// <summary>A Controller as MainForm makes it, with what it posts to the page kept as JSON lines.</summary>
 internal sealed class Session : IDisposable {
     internal readonly Controller C;
-    internal readonly BlockingCollection<string> Posts = new();
+    internal readonly Lines Posts = new();
     int _id;
 
     /// <summary>Starts from nothing saved, unless told to keep what an earlier session left.</summary>
@@ -134,7 +153,7 @@ internal sealed class Session : IDisposable {
         return r.GetProperty("data");
     }
 
-    internal Task<string> Next(Func<string, bool> want, int seconds = 30) => Env.Next(Posts, want, seconds);
+    internal Task<string> Next(Func<string, bool> want, int seconds = 30) => Posts.Next(want, seconds);
     internal static JsonElement Json(string s) => JsonDocument.Parse(s).RootElement;
 
     /// <summary>Points the app at the store, as the Settings page does.</summary>
@@ -158,18 +177,18 @@ internal sealed class Session : IDisposable {
 /// </summary>
 internal sealed class Window : TextReader {
     static readonly BlockingCollection<string> In = new();
-    internal static readonly BlockingCollection<string> Out = new();
+    internal static readonly Lines Out = new();
     internal MainForm Form = null!;
 
     static Window() {
         Console.SetIn(new Window());
-        Console.SetOut(new Lines());
+        Console.SetOut(new Writer());
     }
 
     /// <summary>Runs body on the UI thread, as the window's own handlers run.</summary>
     internal void Ui(Action body) => Form.Invoke(body);
     internal static void Send(string json) => In.Add(json);
-    internal static Task<string> Next(Func<string, bool> want) => Env.Next(Out, want);
+    internal static Task<string> Next(Func<string, bool> want) => Out.Next(want);
     public override string? ReadLine() => In.Take();
 
     /// <summary>Starts Program.Main itself when given args, else a MainForm as Main makes it.</summary>
@@ -189,7 +208,7 @@ internal sealed class Window : TextReader {
         return w;
     }
 
-    sealed class Lines : TextWriter {
+    sealed class Writer : TextWriter {
         readonly System.Text.StringBuilder _line = new();
         public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
         public override void Write(char c) {
@@ -197,4 +216,34 @@ internal sealed class Window : TextReader {
             else _line.Append(c);
         }
     }
+}
+
+/// <summary>A server whose every answer the test writes, for what the store stand-in never sends.</summary>
+internal sealed class Fake : IDisposable {
+    readonly System.Net.HttpListener _l = new();
+    internal readonly string Base = "http://127.0.0.1:" + Env.FreePort();
+
+    internal Fake(Action<System.Net.HttpListenerContext> answer) {
+        _l.Prefixes.Add(Base + "/");
+        _l.Start();
+        new Thread(() => {
+            while (_l.IsListening)
+                try {
+                    var c = _l.GetContext();
+                    ThreadPool.QueueUserWorkItem(_ => { try { answer(c); c.Response.Close(); } catch { } });
+                } catch { }
+        }) { IsBackground = true }.Start();
+    }
+
+    internal static void Send(System.Net.HttpListenerContext c, int status, byte[] body, string type = "application/json") {
+        c.Response.StatusCode = status;
+        c.Response.ContentType = type;
+        c.Response.ContentLength64 = body.Length;
+        c.Response.OutputStream.Write(body, 0, body.Length);
+    }
+
+    internal static void Send(System.Net.HttpListenerContext c, int status, string json) =>
+        Send(c, status, System.Text.Encoding.UTF8.GetBytes(json));
+
+    public void Dispose() => _l.Close();
 }
