@@ -2,7 +2,7 @@
 // RenmeLin's page. Everything goes through WebView2's message bridge to MainForm.OnMessage;
 // the store's strings are untrusted, so every one of them passes through esc() into HTML.
 
-const bridge = window.chrome && window.chrome.webview;
+const bridge = window.chrome?.webview;
 const $ = s => document.querySelector(s);
 const main = $('#main');
 
@@ -10,7 +10,7 @@ const main = $('#main');
 
 const esc = s => String(s ?? '').replace(/[&<>"']/g, c => '&#' + c.charCodeAt(0) + ';');
 const enc = encodeURIComponent;
-const sym = () => (S.storeInfo && S.storeInfo.symbol) || '$';
+const sym = () => S.storeInfo?.symbol || '$';
 const money = v => +v ? esc(sym() + (+v).toFixed(2)) : 'Free';
 const price = c => `<span class="price">${money(c.price)}</span>` + (c.was ? ` <s>${money(c.was)}</s>` : '');
 // The CSP only lets images come from https: or data:, so anything else gets the colour tile.
@@ -47,11 +47,11 @@ function card(c) {
   known[c.id] = c;
   return `<a class="card" href="#product:${enc(c.slug)}">${pic(c)}<span class="name">${esc(c.name)}</span><span>${price(c)}</span></a>`;
 }
-const cards = list => list && list.length ? `<div class="grid">${list.map(card).join('')}</div>` : empty('Nothing here yet.');
+const cards = list => list?.length ? `<div class="grid">${list.map(card).join('')}</div>` : empty('Nothing here yet.');
 
 // ------------------------------------------------------------------ bridge
 
-const post = m => bridge && bridge.postMessage(m);
+const post = m => bridge?.postMessage(m);
 const waiting = new Map();
 let lastId = 0;
 
@@ -101,13 +101,12 @@ function setState(m) {
   const was = !!S.account;
   S = m;
   document.documentElement.dataset.theme = S.settings.theme || 'auto';
-  $('#brand').textContent = $('#brand').title = (S.storeInfo && S.storeInfo.name) || 'RenmeLin';
+  $('#brand').textContent = $('#brand').title = S.storeInfo?.name || 'RenmeLin';
   $('#acct').textContent = S.account ? S.account.name || S.account.email || 'Account' : 'Sign in';
   for (const [id, n] of [['#unread', S.unread], ['#cartn', S.cart.length]]) {
     $(id).hidden = !n;
     $(id).textContent = n;
   }
-  if (S.storeInfo) banner('');
   if (route === 'cart') cartTiers();
   // Signing in or out changes what the account pages can load at all.
   if (was !== !!S.account && ['library', 'updates', 'account'].includes(route)) show(true);
@@ -173,14 +172,14 @@ function kids(o, n) {
 function sync(o, n) {
   if (o.nodeName !== n.nodeName) return o.replaceWith(n);
   if (o.nodeType !== 1) { if (o.nodeValue !== n.nodeValue) o.nodeValue = n.nodeValue; return; }
-  // Form controls show properties, not attributes, once touched; read them before kids() moves
-  // a textarea's text or a select's options out of n.
-  const value = 'value' in n ? n.value : null, checked = n.checked;
-  if (!o.isEqualNode(n)) {
+  // Form controls show properties, not attributes, once touched, so equal nodes holding one are
+  // gone into too; read them before kids() moves a textarea's text or a select's options out of n.
+  const value = 'value' in n ? n.value : null, checked = n.checked, eq = o.isEqualNode(n);
+  if (!eq) {
     for (const a of [...o.attributes]) if (!n.hasAttribute(a.name)) o.removeAttribute(a.name);
     for (const a of n.attributes) if (o.getAttribute(a.name) !== a.value) o.setAttribute(a.name, a.value);
-    kids(o, n);
   }
+  if (!eq || o.querySelector('input,select,textarea')) kids(o, n);
   if (value !== null && o.value !== value) o.value = value;
   if (o.checked !== checked) o.checked = checked;
 }
@@ -193,9 +192,10 @@ const SORTS = [{ id: 'new', name: 'Newest' }, { id: 'price', name: 'Price: low t
 const B = { q: '', cat: '', sub: '', sort: 'new', free: false, sale: false, page: 1, per: 24 };
 const tiers = {};  // product id -> tiers, for the cart's tier choice
 
+const owned = () => api('library').then(r => r.items || []);
 function libRow(it, i) {
   const have = S.installed[it.product];
-  const job = S.downloads.find(j => j.order === it.order && j.version === it.version && j.state !== 'failed');
+  const job = S.downloads.find(j => j.product === it.product && j.version === it.version && j.state !== 'failed');
   return `<div class="row">${pic(it)}<div class="grow"><b>${esc(it.name)}</b> <span class="muted">${esc(it.tier)} · v${esc(it.version)}</span>
     ${have ? `<div class="muted">Installed: v${esc(have)}${have !== it.version ? ' · <b class="tag">update</b>' : ''}</div>` : ''}
     ${it.key ? `<div>Key <code>${esc(it.key)}</code> <button class="small" data-copy="${esc(it.key)}">Copy</button></div>` : ''}</div>
@@ -227,7 +227,7 @@ const pages = {
           ${f.code ? ` · code <code>${esc(f.code)}</code> <button class="small" data-copy="${esc(f.code)}">Copy</button>` : ''}
           ${f.ends ? ' · ends ' + esc(when(f.ends, true)) : ''}</p>${cards(f.products)}</section>` : '')
         + `<h2>Featured</h2>${cards(D.featured)}`
-        + (D.collections && D.collections.length ? `<h2>Collections</h2><div class="chips">${D.collections.map(c =>
+        + (D.collections?.length ? `<h2>Collections</h2><div class="chips">${D.collections.map(c =>
           `<a class="chip" href="#collection:${enc(c.slug)}">${esc(c.name)}</a>`).join('')}</div>` : '');
     },
   },
@@ -235,11 +235,11 @@ const pages = {
   browse: {
     load: () => api('browse', { ...B }),
     draw() {
-      const cats = (S.storeInfo && S.storeInfo.cats) || [], cat = cats.find(c => c.id === B.cat);
+      const cats = S.storeInfo?.cats || [], cat = cats.find(c => c.id === B.cat);
       const per = D.per || B.per, last = Math.max(1, Math.ceil(D.total / per)), page = D.page || B.page;
       return `<form class="bar" data-form="search"><input id="q" type="search" data-keep placeholder="Search the store" value="${esc(val('q', B.q))}"><button>Search</button>
         <select data-f="cat"><option value="">All categories</option>${opts(cats, B.cat)}</select>
-        ${cat && cat.subs && cat.subs.length ? `<select data-f="sub"><option value="">All of ${esc(cat.name)}</option>${opts(cat.subs, B.sub)}</select>` : ''}
+        ${cat?.subs?.length ? `<select data-f="sub"><option value="">All of ${esc(cat.name)}</option>${opts(cat.subs, B.sub)}</select>` : ''}
         <select data-f="sort">${opts(SORTS, B.sort)}</select>
         <label class="check"><input type="checkbox" data-f="free"${B.free ? ' checked' : ''}> Free</label>
         <label class="check"><input type="checkbox" data-f="sale"${B.sale ? ' checked' : ''}> On sale</label></form>
@@ -253,8 +253,8 @@ const pages = {
     load: () => api('product', { slug: arg }).then(r => { tiers[r.product.id] = r.product.tiers; return r.product; }),
     draw() {
       const p = D, line = S.cart.find(c => c.product === p.id), ts = p.tiers || [];
-      const tier = view.tier || (line && line.tier) || (ts[0] && ts[0].id) || '';
-      const cats = (S.storeInfo && S.storeInfo.cats) || [], cat = cats.find(c => c.id === p.cat);
+      const tier = view.tier || line?.tier || ts[0]?.id || '';
+      const cats = S.storeInfo?.cats || [], cat = cats.find(c => c.id === p.cat);
       const sub = cat && (cat.subs || []).find(s => s.id === p.sub);
       const wished = S.wishlist.some(w => w.id === p.id);
       return `<div class="product">${pic(p)}<div>
@@ -263,7 +263,7 @@ const pages = {
         <p class="big">${price(p)}${p.flash ? ` <span class="tag">${esc(p.flash.label)}</span>` : ''}</p>
         ${ts.map(t => `<label class="tier"><input type="radio" name="tier" value="${esc(t.id)}"${t.id === tier ? ' checked' : ''}>
           ${esc(t.name)} <span class="price">${money(t.price)}</span></label>`).join('')}
-        <p class="btns"><button class="primary" data-act="add"${line && line.tier === tier ? ' disabled>In your cart' : line ? '>Change tier in cart' : '>Add to cart'}</button>
+        <p class="btns"><button class="primary" data-act="add"${line?.tier === tier ? ' disabled>In your cart' : line ? '>Change tier in cart' : '>Add to cart'}</button>
         <button data-act="wish">${wished ? '♥ On your wishlist' : '♡ Add to wishlist'}</button>
         ${line ? '<a href="#cart">Go to cart</a>' : ''}</p></div></div>
         <p class="pre">${esc(p.description)}</p>
@@ -299,12 +299,12 @@ const pages = {
       if (!S.cart.length) return head + empty('Your cart is empty. <a href="#browse">Browse the store</a>.');
       const rows = S.cart.map(c => {
         const l = (q.lines || []).find(x => x.product === c.product), ts = tiers[c.product];
-        return `<div class="row"><div class="grow"><b>${esc(c.name || (l && l.name))}</b></div>
-          ${ts ? `<select data-tier="${esc(c.product)}">${opts(ts, c.tier)}</select>` : `<span class="muted">${esc(c.tier)}</span>`}
+        return `<div class="row"><div class="grow"><b>${esc(c.name || l?.name)}</b></div>
+          ${ts?.length ? `<select data-tier="${esc(c.product)}">${opts(ts, c.tier)}</select>` : `<span class="muted">${esc(c.tier)}</span>`}
           <span class="price">${l ? money(l.price) : ''}</span>
           <button data-act="rm" data-id="${esc(c.product)}">Remove</button></div>`;
       }).join('');
-      const code = q.code && q.code.code ? `<p class="${q.code.ok ? 'ok' : 'err'}">${esc(q.code.code)}: ${esc(q.code.msg || (q.code.ok ? 'applied' : 'not valid'))}</p>` : '';
+      const code = q.code?.code ? `<p class="${q.code.ok ? 'ok' : 'err'}">${esc(q.code.code)}: ${esc(q.code.msg || (q.code.ok ? 'applied' : 'not valid'))}</p>` : '';
       return head + rows + `<form class="bar" data-form="code"><input id="code" data-keep placeholder="Discount code" value="${esc(val('code', S.code))}">
           <button>Apply</button>${S.code ? '<button type="button" data-act="uncode">Remove code</button>' : ''}</form>${code}
         ${q.error ? errBox(q.error) : `<table class="sum"><tr><td>Subtotal</td><td>${money(q.sub)}</td></tr>
@@ -324,12 +324,12 @@ const pages = {
   },
 
   library: {
-    load: () => api('library').then(r => r.items || []),
+    load: owned,
     draw: () => '<h1>Library</h1>' + (D.map(libRow).join('') || empty('Nothing here yet — what you buy shows up here.')),
   },
 
   updates: {
-    load: () => api('library').then(r => r.items || []),
+    load: owned,
     draw() {
       const rows = D.map((it, i) => S.installed[it.product] && S.installed[it.product] !== it.version ? libRow(it, i) : '').join('');
       return '<h1>Updates</h1>' + (rows || empty('Everything you installed is up to date.'))
@@ -357,10 +357,10 @@ const pages = {
       if (!S.account) {
         const si = S.signin;
         return `<h1>Sign in</h1><p>Sign in with your store account to see your library, keys and downloads.</p>`
-          + (si && si.code ? `<div class="box"><p>Confirm this code on the store's page: <code class="big">${esc(si.code)}</code></p>
+          + (si?.code ? `<div class="box"><p>Confirm this code on the store's page: <code class="big">${esc(si.code)}</code></p>
             <p>${link(si.url, "Open the store's sign-in page")}</p>
             ${si.waiting ? '<p class="muted">Waiting for you to approve…</p>' : ''}<button data-act="signinCancel">Cancel</button></div>`
-            : (si && si.error ? errBox(si.error) : '') + '<button class="primary" data-act="signin">Sign in</button>');
+            : (si?.error ? errBox(si.error) : '') + '<button class="primary" data-act="signin">Sign in</button>');
       }
       const me = D || {}, a = me.account || S.account;
       return `<h1>${esc(a.name || 'Account')}</h1><p class="muted">${esc(a.email)}</p>${me.error ? errBox(me.error) : ''}
@@ -407,11 +407,12 @@ async function cartOp(op, args) {
   return q;
 }
 
-// Fetches the tiers of cart lines not seen yet, once each (null marks one in flight or not
-// found); such a line just shows its tier id.
+// Fetches the tiers of cart lines not seen yet, once each (null, set before any await, marks one
+// in flight or not found); such a line just shows its tier id.
 async function cartTiers() {
-  for (const c of S.cart.filter(c => !(c.product in tiers))) {
-    tiers[c.product] = null;
+  const todo = S.cart.filter(c => !(c.product in tiers));
+  todo.forEach(c => tiers[c.product] = null);
+  for (const c of todo) {
     try {
       let slug = (known[c.product] || S.wishlist.find(w => w.id === c.product) || {}).slug;
       if (!slug) slug = ((await api('browse', { q: c.name, per: 48 })).items || []).find(x => x.id === c.product)?.slug;
@@ -427,7 +428,7 @@ const dl = op => a => run(op, { id: a.dataset.id });
 const acts = {
   page: a => { B.page = +a.dataset.n; show().then(() => window.scrollTo(0, 0)); },
   async add() {
-    const p = D, tier = view.tier || (S.cart.find(c => c.product === p.id) || {}).tier || (p.tiers && p.tiers[0] ? p.tiers[0].id : '');
+    const p = D, tier = view.tier || S.cart.find(c => c.product === p.id)?.tier || p.tiers?.[0]?.id || '';
     if (await run('cart.add', { product: p.id, tier, name: p.name })) toast(p.name + ' is in your cart.', 'ok', 'cart');
   },
   wish() {
@@ -460,8 +461,8 @@ const acts = {
   signinCancel: () => run('signin.cancel'),
   signout: () => run('signout'),
   revoke: a => run('revoke', { id: a.dataset.id }).then(r => r && route === 'account' && show()),
-  // The state push of a good answer clears the banner; the page then loads again.
-  retry: () => run('store').then(r => r && show()),
+  // Only a good answer clears the banner: state pushes keep the last store info even offline.
+  retry: () => run('store').then(r => r && (banner(''), show())),
   pick: () => run('pickFolder'),
   checkNow: () => run('checkNow'),
 };
@@ -494,6 +495,7 @@ const forms = {
     try {
       const info = await api('server', { address: f.addr.value });
       delete typed.addr;
+      banner('');
       toast('Connected to ' + info.name + '.', 'ok');
     } catch (e) { view.serverErr = e.message; }
     view.busy = false;
@@ -551,7 +553,7 @@ if (bridge) bridge.addEventListener('message', e => {
       S.downloads = m.list || [];
       if (['downloads', 'library', 'updates'].includes(route)) redraw();
       break;
-    case 'storeError': banner("Couldn't reach the store: " + m.message); break;
+    case 'storeError': banner(m.message.replace(/^(?!Couldn't)/, "Couldn't reach the store: ")); break;
     case 'signedIn': go('library'); break;
     case 'delivered': if (route === 'library' || route === 'updates') show(); break;
     case 'go': go(m.page); break;

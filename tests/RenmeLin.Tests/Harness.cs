@@ -176,24 +176,23 @@ internal sealed class Session : IDisposable {
 /// output turned into queues, so a test can be the page.
 /// </summary>
 internal sealed class Window : TextReader {
-    static readonly BlockingCollection<string> In = new();
+    // Each window reads its own queue, so a reader left from an earlier window takes nothing.
+    readonly BlockingCollection<string> _in = new();
     internal static readonly Lines Out = new();
     internal MainForm Form = null!;
 
-    static Window() {
-        Console.SetIn(new Window());
-        Console.SetOut(new Writer());
-    }
+    static Window() => Console.SetOut(new Writer());
 
     /// <summary>Runs body on the UI thread, as the window's own handlers run.</summary>
     internal void Ui(Action body) => Form.Invoke(body);
-    internal static void Send(string json) => In.Add(json);
+    internal void Send(string json) => _in.Add(json);
     internal static Task<string> Next(Func<string, bool> want) => Out.Next(want);
-    public override string? ReadLine() => In.Take();
+    public override string? ReadLine() => _in.Take();
 
     /// <summary>Starts Program.Main itself when given args, else a MainForm as Main makes it.</summary>
     internal static Window Run(string[]? args = null) {
         var w = new Window();
+        Console.SetIn(w);
         var t = new Thread(() => {
             if (args != null) typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args });
             else { ApplicationConfiguration.Initialize(); Application.Run(w.Form = new MainForm(false)); }
@@ -227,11 +226,11 @@ internal sealed class Fake : IDisposable {
         _l.Prefixes.Add(Base + "/");
         _l.Start();
         new Thread(() => {
-            while (_l.IsListening)
-                try {
-                    var c = _l.GetContext();
-                    ThreadPool.QueueUserWorkItem(_ => { try { answer(c); c.Response.Close(); } catch { } });
-                } catch { }
+            for (; ; ) {
+                System.Net.HttpListenerContext c;
+                try { c = _l.GetContext(); } catch { return; } // closed
+                ThreadPool.QueueUserWorkItem(_ => { try { answer(c); c.Response.Close(); } catch { } });
+            }
         }) { IsBackground = true }.Start();
     }
 

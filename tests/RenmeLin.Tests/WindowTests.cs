@@ -17,4 +17,23 @@ public class WindowTests {
         Assert.True(first.Form.Visible);
         first.Ui(() => Application.Exit());
     }
+
+    [Fact]
+    public async Task Window_CopyThemeTray_CloseHidesOnceHinted_QuitSavesPlace() {
+        new Session().Dispose();
+        var w = Window.Run();
+        w.Send("""{"t":"theme"}""");
+        w.Send("""{"t":"copy","text":"KEY-1"}""");
+        Assert.Contains("Copied.", await Window.Next(l => l.StartsWith("{\"t\":\"toast\"")));
+        var tray = (NotifyIcon)typeof(MainForm).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w.Form)!;
+        w.Ui(() => w.Form.Close());
+        Assert.False(w.Form.Visible);
+        Assert.True(Store.LoadPrefs().TrayHintShown);
+        w.Ui(() => tray.ContextMenuStrip!.Items[1].PerformClick());
+        Assert.Equal("""{"t":"go","page":"library"}""", await Window.Next(l => l.Contains("\"go\"")));
+        Assert.True(w.Form.Visible);
+        w.Ui(() => { w.Form.Location = new System.Drawing.Point(33, 44); tray.ContextMenuStrip!.Items[5].PerformClick(); });
+        var p = Store.LoadPrefs();
+        Assert.Equal((33, 44), (p.X, p.Y));
+    }
 }
