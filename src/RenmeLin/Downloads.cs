@@ -100,7 +100,7 @@ public sealed class Downloads
         lock (_gate)
         {
             // Same build already queued or done — hand back the existing job instead of doubling up.
-            var existing = _jobs.FirstOrDefault(j => j.order == order && j.version == version && j.state != "failed");
+            var existing = _jobs.FirstOrDefault(j => j.order == order && j.product == product && j.version == version && j.state != "failed");
             if (existing is not null)
             {
                 // Resume takes the same lock again from inside this one; the lock object allows
@@ -138,7 +138,8 @@ public sealed class Downloads
                 if (j is null) return;
                 var cts = new CancellationTokenSource();
                 _run[j.id] = cts;
-                j.state = "running"; j.error = "";
+                // Saved now, so a restart finds it running and shows it paused.
+                j.state = "running"; j.error = ""; Save();
                 // Not awaited: the lock is held only to pick and register jobs, and Run reports
                 // back through its finally block.
                 _ = Run(j, cts.Token);

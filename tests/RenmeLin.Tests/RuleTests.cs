@@ -94,9 +94,9 @@ public class RuleTests {
         Fake.Send(c, 206, Data.Skip(from).ToArray(), "application/zip");
     });
 
-    static (Downloads, string) Dl() {
+    static (Downloads, string) Dl(bool persist = false) {
         var dir = Path.Combine(Env.Home, "rules-" + Guid.NewGuid().ToString("N"));
-        return (new Downloads(false) { Folder = () => dir }, dir);
+        return (new Downloads(persist) { Folder = () => dir }, dir);
     }
 
     static async Task<DlJob> Fetch(Downloads d, string url, string sha, byte[]? part = null, string dir = "") {
@@ -150,16 +150,16 @@ public class RuleTests {
             using (var w = new StreamWriter(a.CreateEntry("../evil.txt").Open())) w.Write("evil");
         }
         using var fake = new Fake(c => { gate.Wait(); Fake.Send(c, 200, zip.ToArray(), "application/zip"); });
-        var (d, dir) = Dl();
-        var jobs = Enumerable.Range(0, 3).Select(i => d.Add("o" + i, "p" + i, "Game" + i, "1", fake.Base + "/z", "g.zip", 0, "", "", "")).ToList();
+        new Session().Dispose();
+        var (d, _) = Dl(persist: true);
+        // One order of three games, as a cart checks out.
+        var jobs = Enumerable.Range(0, 3).Select(i => d.Add("o", "p" + i, "Game" + i, "1", fake.Base + "/z", "g.zip", 0, "", "", "")).ToList();
         Assert.Equal(new[] { "running", "running", "queued" }, jobs.Select(j => j.state));
+        Assert.Equal(new[] { "paused", "paused", "queued" }, new Downloads(true).List().Select(j => j.state).OrderBy(x => x));
         gate.Set();
         await Until(() => jobs.All(j => j.state == "done"));
         var into = d.Extract(jobs[0].id);
         Assert.True(File.Exists(Path.Combine(into, "ok.txt")));
         Assert.False(File.Exists(Path.Combine(into, "..", "evil.txt")));
-
-        Store.WriteJson("downloads.json", new[] { new DlJob { state = "running" }, new DlJob { state = "verifying" }, new DlJob { state = "done" } });
-        Assert.Equal(new[] { "done", "paused", "paused" }, new Downloads(true).List().Select(j => j.state).OrderBy(x => x));
     }
 }
