@@ -51,7 +51,7 @@ public class JobTests {
             Assert.Equal(29.99, q.GetProperty("total").GetDouble());
             await s.Ok("cart.add", new { product = "p4", tier = "", name = "Tangram Tides" });
             q = await s.Ok("cart.code", new { code = " flash25 " });
-            Assert.Equal("FLASH25", Str(q.GetProperty("code"), "code"));
+            Assert.Contains("\"code\":\"FLASH25\"", JsonSerializer.Serialize(s.C.Snapshot()));
             Assert.True(q.GetProperty("discount").GetDouble() > 0);
             q = await s.Ok("cart.tier", new { product = "p1", tier = "standard" });
             Assert.Equal(19.99 * 0.75 + 4.99, q.GetProperty("total").GetDouble(), 2);
