@@ -184,7 +184,11 @@ internal sealed class Window : TextReader {
     static Window() => Console.SetOut(new Writer());
 
     /// <summary>Runs body on the UI thread, as the window's own handlers run.</summary>
-    internal void Ui(Action body) => Form.Invoke(body);
+    internal void Ui(Action body) {
+        var r = Form.BeginInvoke(body);
+        if (!r.AsyncWaitHandle.WaitOne(30000)) throw new TimeoutException("The window didn't answer.");
+        Form.EndInvoke(r);
+    }
     internal void Send(string json) => _in.Add(json);
     internal static Task<string> Next(Func<string, bool> want) => Out.Next(want);
     public override string? ReadLine() => _in.Take();
@@ -193,17 +197,19 @@ internal sealed class Window : TextReader {
     internal static Window Run(string[]? args = null) {
         var w = new Window();
         Console.SetIn(w);
+        // Only a window of this run counts: an earlier test's forms (or its balloon) may linger.
+        var before = Application.OpenForms.Cast<Form>().ToList();
         var t = new Thread(() => {
             if (args != null) typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args });
-            else { ApplicationConfiguration.Initialize(); Application.Run(w.Form = new MainForm(false)); }
+            else { ApplicationConfiguration.Initialize(); Application.Run(new MainForm(false)); }
         }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
-        for (var until = DateTime.UtcNow.AddSeconds(30); w.Form == null; Thread.Sleep(50)) {
-            if (Application.OpenForms.Count > 0) w.Form = (MainForm)Application.OpenForms[0];
+        for (var until = DateTime.UtcNow.AddSeconds(30); w.Form == null || !w.Form.IsHandleCreated; Thread.Sleep(50)) {
+            try { w.Form ??= Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => !before.Contains(f))!; }
+            catch (InvalidOperationException) { } // the list changed while read
             if (DateTime.UtcNow > until) throw new TimeoutException("No window.");
         }
-        while (!w.Form.IsHandleCreated) Thread.Sleep(50);
         return w;
     }
 
