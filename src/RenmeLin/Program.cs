@@ -16,12 +16,12 @@ internal static class Program {
     /// available, with the user name as a fallback.
     /// </summary>
     private static readonly string Me = Sid() ?? Environment.UserName;
+    private static readonly string PipeName = "RenmeLin-ui-" + Me;
 
     // Mono has no SIDs: WindowsIdentity.User throws there.
     private static string? Sid() {
         try { return WindowsIdentity.GetCurrent().User?.Value; } catch (NotImplementedException) { return null; }
     }
-    private static readonly string PipeName = "RenmeLin-ui-" + Me;
 
     [STAThread]
     private static int Main(string[] args) {

@@ -35,7 +35,6 @@ internal static class Env {
         while (!File.Exists(Path.Combine(d, "RenmeLin.slnx"))) d = Path.GetDirectoryName(d.TrimEnd('/'))!;
         return d;
     }
-
 }
 
 /// <summary>
@@ -65,8 +64,8 @@ internal sealed class App : IDisposable {
     readonly Process _p;
     internal readonly Lines Out = new();
 
-    internal App(string home, params string[] args) {
-        var si = new ProcessStartInfo("mono", "src/bin/Debug/net48/RenmeLin.exe " + string.Join(" ", args)) {
+    internal App(string home) {
+        var si = new ProcessStartInfo("mono", "src/bin/Debug/net48/RenmeLin.exe") {
             WorkingDirectory = Env.Root, UseShellExecute = false,
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
@@ -81,7 +80,6 @@ internal sealed class App : IDisposable {
 
     internal void Send(string json) { _p.StandardInput.WriteLine(json); _p.StandardInput.Flush(); }
     internal Task<string> Next(Func<string, bool> want, int seconds = 30) => Out.Next(want, seconds);
-    internal bool Exited(int ms) => _p.WaitForExit(ms);
 
     public void Dispose() {
         try { if (!_p.HasExited) _p.Kill(); } catch { }
@@ -96,7 +94,7 @@ internal sealed class StoreServer : IDisposable {
     internal readonly string Catalog;
     internal static readonly HttpClient Http = new();
 
-    internal StoreServer(int rate = 0) {
+    internal StoreServer() {
         var port = Env.FreePort();
         Base = "http://127.0.0.1:" + port;
         var dir = Path.Combine(Env.Home, "store-" + port);
@@ -104,7 +102,7 @@ internal sealed class StoreServer : IDisposable {
         Catalog = Path.Combine(dir, "catalog.json");
         File.Copy(Path.Combine(Env.Root, "stubs", "Store", "catalog.json"), Catalog, true);
         var dll = Path.Combine(Env.Root, "stubs", "Store", "bin", "Debug", "net10.0", "Store.dll");
-        _p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Base} --catalog \"{Catalog}\"" + (rate > 0 ? " --rate " + rate : "")) {
+        _p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Base} --catalog \"{Catalog}\"") {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
         })!;
         _p.OutputDataReceived += (_, _) => { };
@@ -166,6 +164,14 @@ internal sealed class Session : IDisposable {
         var url = state.GetProperty("signin").GetProperty("url").GetString()!;
         (await StoreServer.Http.GetAsync(url)).EnsureSuccessStatusCode();
         await Next(l => l == "{\"type\":\"signedIn\"}");
+    }
+
+    /// <summary>Signed in at the store, with its free game bought and in the library.</summary>
+    internal async Task OwnFreeGame(StoreServer store) {
+        await Connect(store);
+        await SignIn();
+        await Ok("cart.add", new { product = "p2", tier = "", name = "Pebble Logic" });
+        await Ok("checkout");
     }
 
     public void Dispose() => C.Shutdown();

@@ -151,10 +151,7 @@ public class JobTests {
         var dir = Path.Combine(Env.Home, "dl-" + Guid.NewGuid().ToString("N"));
         s.C.PickFolder = () => dir;
         await s.Ok("pickFolder");
-        await s.Connect(store);
-        await s.SignIn();
-        await s.Ok("cart.add", new { product = "p2", tier = "", name = "Pebble Logic" });
-        await s.Ok("checkout");
+        await s.OwnFreeGame(store);
         var item = (await s.Ok("library")).GetProperty("items")[0];
         var job = await s.Ok("dl.start", new { item });
         Assert.Contains("SHA-256 verified", await s.Next(l => l.Contains("Pebble Logic downloaded")));
@@ -174,10 +171,7 @@ public class JobTests {
     public async Task Checks_FlashSaleAndUpdateNoticedOnce_NoticesReadAndCleared() {
         using var store = new StoreServer();
         using var s = new Session();
-        await s.Connect(store);
-        await s.SignIn();
-        await s.Ok("cart.add", new { product = "p2", tier = "", name = "Pebble Logic" });
-        await s.Ok("checkout");
+        await s.OwnFreeGame(store);
         s.C.Prefs.Installed["p2"] = "0.9.0";
         await s.Ok("checkNow");
         await s.Ok("checkNow");
