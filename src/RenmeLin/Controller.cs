@@ -262,15 +262,15 @@ public sealed class Controller
                 {
                     if (!SignedIn) { Fail("Sign in to check out — your keys and downloads go to your account.", "signin"); break; }
                     if (Prefs.Cart.Count == 0) { Fail("Your cart is empty."); break; }
+                    // The order ids present before checkout become the baseline, since a free order
+                    // is delivered at once. WatchDelivery treats any order missing from this set as
+                    // the new purchase.
+                    _knownOrders = await OrderIds();
                     var res = await Store_.Post("checkout", new
                     {
                         items = Prefs.Cart.Select(c => new { product = c.product, tier = c.tier }),
                         code = _code,
                     });
-                    // The order ids present right after checkout become the baseline.
-                    // WatchDelivery treats any order missing from this set as the new purchase. If
-                    // fetching fails, the set is empty and every library item looks fresh.
-                    _knownOrders = await OrderIds();
                     var free = res["free"]?.GetValue<bool>() ?? false;
                     var url = res["url"]?.ToString() ?? "";
                     // Free orders are already delivered — skip the browser. Paid ones go
@@ -566,7 +566,7 @@ public sealed class Controller
     private bool _watching;
     private DateTime _watchUntilDelivered = DateTime.MinValue;
 
-    private async Task<HashSet<string>> OrderIds()
+    private async Task<HashSet<string>?> OrderIds()
     {
         try
         {
@@ -574,7 +574,8 @@ public sealed class Controller
             // Items with no order id all collapse into one "" entry.
             return (lib["items"] as JsonArray ?? new JsonArray()).Select(x => x?["order"]?.ToString() ?? "").ToHashSet();
         }
-        catch { return new HashSet<string>(); }
+        // No baseline rather than an empty one, which would make every owned item look fresh.
+        catch { return null; }
     }
 
     private async Task WatchDelivery()
@@ -586,10 +587,10 @@ public sealed class Controller
             await Task.Delay(5000);
             try
             {
+                // With no baseline yet, this poll's orders become it.
+                if (_knownOrders is null) { _knownOrders = await OrderIds(); continue; }
                 var lib = await Store_.Get("library");
                 var items = lib["items"] as JsonArray ?? new JsonArray();
-                // A null baseline is treated as empty, so every library item would count as
-                // delivered.
                 var fresh = items.Where(x => !(_knownOrders ?? new HashSet<string>()).Contains(x?["order"]?.ToString() ?? "")).ToList();
                 if (fresh.Count > 0)
                 {

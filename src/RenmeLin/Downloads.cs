@@ -79,9 +79,9 @@ public sealed class Downloads
     void Save()
     {
         if (!_persist) return;
-        // Only the first 200 jobs in list order are written; later additions beyond that are not
-        // kept across restarts.
-        lock (_gate) Store.WriteJson("downloads.json", _jobs.Take(200).ToList());
+        // Only the newest 200 jobs are written; the oldest beyond that are not kept across
+        // restarts.
+        lock (_gate) Store.WriteJson("downloads.json", _jobs.Skip(_jobs.Count - 200).ToList());
     }
 
     void Fire() { Save(); Changed?.Invoke(); }
@@ -267,8 +267,9 @@ public sealed class Downloads
         catch (Exception e) { j.state = "failed"; j.speed = 0; j.error = e.Message; }
         finally
         {
-            // The slot is freed before Pump runs, so the next queued job can take it.
-            lock (_gate) _run.Remove(j.id);
+            // The slot is freed before Pump runs, so the next queued job can take it. A job removed
+            // while running deletes its .part here, once the file is closed.
+            lock (_gate) { _run.Remove(j.id); if (!_jobs.Contains(j)) try { File.Delete(part); } catch { } }
             Fire();
             Pump();
         }

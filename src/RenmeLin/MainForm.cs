@@ -52,8 +52,9 @@ internal sealed class MainForm : Form {
         // a screen.
         var area = Screen.FromPoint(new Point(Math.Max(p.X, 0), Math.Max(p.Y, 0))).WorkingArea;
         // The saved size is clamped between the minimum size and the working area. For example, a
-        // saved width of 2560 on a 1920-wide screen becomes 1920.
-        Size = new Size(Math.Clamp(p.W, 980, area.Width), Math.Clamp(p.H, 640, area.Height));
+        // saved width of 2560 on a 1920-wide screen becomes 1920; a screen smaller than the minimum
+        // gets the minimum.
+        Size = new Size(Math.Clamp(p.W, 980, Math.Max(area.Width, 980)), Math.Clamp(p.H, 640, Math.Max(area.Height, 640)));
         // The saved position is reused only if a point 40 pixels inside the saved corner is still
         // on screen; otherwise the window is centred, so a monitor that was unplugged never leaves
         // it off-screen.

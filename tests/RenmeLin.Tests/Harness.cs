@@ -64,13 +64,14 @@ internal sealed class App : IDisposable {
     readonly Process _p;
     internal readonly Lines Out = new();
 
-    internal App(string home) {
+    internal App(string home, string? display = null) {
         var si = new ProcessStartInfo("mono", "src/bin/Debug/net48/RenmeLin.exe") {
             WorkingDirectory = Env.Root, UseShellExecute = false,
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         si.EnvironmentVariables["HOME"] = home;
         si.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
+        if (display != null) si.EnvironmentVariables["DISPLAY"] = display;
         _p = Process.Start(si)!;
         _p.OutputDataReceived += (_, e) => { if (e.Data != null) Out.Add(e.Data); };
         _p.ErrorDataReceived += (_, e) => { if (e.Data != null) Out.Add(e.Data); };
@@ -166,12 +167,13 @@ internal sealed class Session : IDisposable {
         await Next(l => l == "{\"type\":\"signedIn\"}");
     }
 
-    /// <summary>Signed in at the store, with its free game bought and in the library.</summary>
+    /// <summary>Signed in at the store, with its free game bought and delivered to the library.</summary>
     internal async Task OwnFreeGame(StoreServer store) {
         await Connect(store);
         await SignIn();
         await Ok("cart.add", new { product = "p2", tier = "", name = "Pebble Logic" });
         await Ok("checkout");
+        await Next(l => l == "{\"type\":\"delivered\"}");
     }
 
     public void Dispose() => C.Shutdown();

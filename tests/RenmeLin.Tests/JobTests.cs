@@ -77,12 +77,15 @@ public class JobTests {
         await s.SignIn();
         Assert.True((await s.Ok("checkout")).GetProperty("free").GetBoolean());
         Assert.Contains("\"product\":\"p2\"", (await s.Ok("library")).ToString());
+        // Notice lines only: later state lines still list the first notice.
+        Func<string, bool> delivered = l => l.StartsWith("{\"type\":\"notice\"") && l.Contains("Purchase delivered");
+        Assert.Contains("Pebble Logic", await s.Next(delivered));
         await s.Ok("cart.add", new { product = "p4", tier = "", name = "Tangram Tides" });
         var paid = await s.Ok("checkout");
         Assert.False(paid.GetProperty("free").GetBoolean());
         Assert.Empty(s.C.Prefs.Cart);
         (await StoreServer.Http.PostAsync(store.Base + "/stub/orders/" + Str(paid, "order") + "/paid", null)).EnsureSuccessStatusCode();
-        Assert.Contains("Tangram Tides", await s.Next(l => l.Contains("Purchase delivered")));
+        Assert.Contains("Tangram Tides", await s.Next(delivered));
     }
 
     [Fact]

@@ -151,11 +151,13 @@ public class RuleTests {
         }
         using var fake = new Fake(c => { gate.Wait(); Fake.Send(c, 200, zip.ToArray(), "application/zip"); });
         new Session().Dispose();
+        // Two hundred older jobs already saved: the newest are the ones kept.
+        Store.WriteJson("downloads.json", Enumerable.Range(0, 200).Select(i => new DlJob { order = "old" + i, state = "done" }).ToList());
         var (d, _) = Dl(persist: true);
         // One order of three games, as a cart checks out.
         var jobs = Enumerable.Range(0, 3).Select(i => d.Add("o", "p" + i, "Game" + i, "1", fake.Base + "/z", "g.zip", 0, "", "", "")).ToList();
         Assert.Equal(new[] { "running", "running", "queued" }, jobs.Select(j => j.state));
-        Assert.Equal(new[] { "paused", "paused", "queued" }, new Downloads(true).List().Select(j => j.state).OrderBy(x => x));
+        Assert.Equal(new[] { "paused", "paused", "queued" }, new Downloads(true).List().Where(j => j.order == "o").Select(j => j.state).OrderBy(x => x));
         gate.Set();
         await Until(() => jobs.All(j => j.state == "done"));
         var into = d.Extract(jobs[0].id);
