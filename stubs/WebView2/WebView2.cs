@@ -135,7 +135,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly Control _host;
         private readonly List<string> _filters = new();
-        private CoreWebView2WebResourceResponse? _page;
         private string _source = "about:blank";
         private Thread? _input;
 
@@ -161,11 +160,7 @@ namespace Microsoft.Web.WebView2.Core
             if (nav.Cancel) return;
             // Filters are the browser's "prefix*" wildcards.
             if (_filters.Exists(f => f.EndsWith("*") ? uri.StartsWith(f.TrimEnd('*'), StringComparison.Ordinal) : uri == f))
-            {
-                var req = new CoreWebView2WebResourceRequestedEventArgs(uri);
-                WebResourceRequested?.Invoke(this, req);
-                _page = req.Response;
-            }
+                WebResourceRequested?.Invoke(this, new CoreWebView2WebResourceRequestedEventArgs(uri));
             _source = uri;
             // The page's messages arrive once a page is there to send them.
             if (_input != null) return;
