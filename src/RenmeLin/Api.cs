@@ -127,8 +127,8 @@ public sealed class Api
         // The origin is upgraded to https, except for local development hosts
         // (localhost / a LAN IP), which keep the scheme that was given.
         bool devHost = u.IsLoopback
-            || (System.Net.IPAddress.TryParse(u.Host, out var _ip)
-                && _ip.GetAddressBytes() is { Length: 4 } ipb
+            || (System.Net.IPAddress.TryParse(u.Host, out var ip)
+                && ip.GetAddressBytes() is { Length: 4 } ipb
                 && (ipb[0] == 10 || (ipb[0] == 172 && ipb[1] is >= 16 and <= 31) || (ipb[0] == 192 && ipb[1] == 168)));
         // Authority keeps any explicit port.
         string origin = (devHost ? u.Scheme : "https") + "://" + u.Authority;

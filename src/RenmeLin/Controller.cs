@@ -34,7 +34,7 @@ public sealed class Controller
     /// A fresh Api is built on each use with a delegate for the token. Base and token changes apply
     /// to the next call without rebuilding anything.
     /// </summary>
-    private Api Store_ => new(Prefs.Base, () => _token);
+    private Api StoreApi => new(Prefs.Base, () => _token);
     public bool SignedIn => _token.Length > 0;
 
     public Controller()
@@ -107,16 +107,16 @@ public sealed class Controller
         // The first push shows cached prefs at once. Later pushes add store info and the refreshed
         // account.
         Push();
-        if (Store_.Configured)
+        if (StoreApi.Configured)
         {
-            try { _store = await Store_.Get("store"); Push(); }
+            try { _store = await StoreApi.Get("store"); Push(); }
             catch (Api.ApiError e) { Emit(new { type = "storeError", message = e.Message }); }
         }
         if (SignedIn)
         {
             try
             {
-                var me = await Store_.Get("me");
+                var me = await StoreApi.Get("me");
                 // A missing email keeps the cached one, but a missing name clears it.
                 Prefs.Account = me["account"]?["email"]?.ToString() ?? Prefs.Account;
                 Prefs.AccountName = me["account"]?["name"]?.ToString() ?? "";
@@ -185,12 +185,12 @@ public sealed class Controller
             switch (op)
             {
                 case "store":
-                    _store = await Store_.Get("store");
+                    _store = await StoreApi.Get("store");
                     Push();
                     Reply(_store);
                     break;
                 case "home":
-                    Reply(await Store_.Get("home"));
+                    Reply(await StoreApi.Get("home"));
                     break;
                 case "browse":
                 {
@@ -201,17 +201,17 @@ public sealed class Controller
                     if (B("sale")) qs.Add("sale=1");
                     qs.Add("page=" + I("page", 1));
                     qs.Add("per=" + I("per", 24));
-                    Reply(await Store_.Get("products?" + string.Join("&", qs)));
+                    Reply(await StoreApi.Get("products?" + string.Join("&", qs)));
                     break;
                 }
                 case "product":
-                    Reply(await Store_.Get("products/" + Uri.EscapeDataString(S("slug"))));
+                    Reply(await StoreApi.Get("products/" + Uri.EscapeDataString(S("slug"))));
                     break;
                 case "bundles":
-                    Reply(await Store_.Get("bundles"));
+                    Reply(await StoreApi.Get("bundles"));
                     break;
                 case "collection":
-                    Reply(await Store_.Get("collections/" + Uri.EscapeDataString(S("slug"))));
+                    Reply(await StoreApi.Get("collections/" + Uri.EscapeDataString(S("slug"))));
                     break;
 
                 // ---------------------------------------------------------- cart
@@ -266,7 +266,7 @@ public sealed class Controller
                     // is delivered at once. WatchDelivery treats any order missing from this set as
                     // the new purchase.
                     _knownOrders = await OrderIds();
-                    var res = await Store_.Post("checkout", new
+                    var res = await StoreApi.Post("checkout", new
                     {
                         items = Prefs.Cart.Select(c => new { product = c.product, tier = c.tier }),
                         code = _code,
@@ -322,20 +322,20 @@ public sealed class Controller
                 // ---------------------------------------------------------- account
                 case "library":
                     if (!SignedIn) { Fail("Sign in to see your library.", "signin"); break; }
-                    Reply(await Store_.Get("library"));
+                    Reply(await StoreApi.Get("library"));
                     break;
                 case "me":
                     if (!SignedIn) { Fail("Not signed in.", "signin"); break; }
-                    Reply(await Store_.Get("me"));
+                    Reply(await StoreApi.Get("me"));
                     break;
                 case "revoke":
-                    Reply(await Store_.Post("me/devices/" + Uri.EscapeDataString(S("id")) + "/revoke", null));
+                    Reply(await StoreApi.Post("me/devices/" + Uri.EscapeDataString(S("id")) + "/revoke", null));
                     break;
                 case "release":
-                    Reply(await Store_.Post("licences/release", new { key = S("key"), fp = S("fp") }));
+                    Reply(await StoreApi.Post("licences/release", new { key = S("key"), fp = S("fp") }));
                     break;
                 case "review":
-                    Reply(await Store_.Post("reviews", new { product = S("product"), stars = I("stars", 5), text = S("text") }));
+                    Reply(await StoreApi.Post("reviews", new { product = S("product"), stars = I("stars", 5), text = S("text") }));
                     break;
                 case "signin":
                     _ = SignIn();
@@ -349,7 +349,7 @@ public sealed class Controller
                     break;
                 case "signout":
                     // Best effort. Local sign-out proceeds even when the server is unreachable.
-                    try { if (SignedIn) await Store_.Post("auth/signout", null); } catch { }
+                    try { if (SignedIn) await StoreApi.Post("auth/signout", null); } catch { }
                     _token = "";
                     Store.SaveToken("");
                     Prefs.Account = "";
@@ -415,7 +415,7 @@ public sealed class Controller
                     // old store.
                     if (baseUrl != Prefs.Base)
                     {
-                        try { if (SignedIn) await Store_.Post("auth/signout", null); } catch { }
+                        try { if (SignedIn) await StoreApi.Post("auth/signout", null); } catch { }
                         _token = ""; Store.SaveToken("");
                         Prefs.Account = ""; Prefs.Cart.Clear(); _code = "";
                     }
@@ -499,7 +499,7 @@ public sealed class Controller
         if (Prefs.Cart.Count == 0) return new JsonObject { ["lines"] = new JsonArray(), ["total"] = 0, ["sub"] = 0, ["free"] = true };
         try
         {
-            return await Store_.Post("cart/quote", new
+            return await StoreApi.Post("cart/quote", new
             {
                 items = Prefs.Cart.Select(c => new { product = c.product, tier = c.tier }),
                 code = _code,
@@ -521,7 +521,7 @@ public sealed class Controller
             // Windows 11 reports itself as version 10, so build 22000 or later is used to tell
             // them apart.
             var os = $"Windows {(Environment.OSVersion.Version.Build >= 22000 ? 11 : 10)}";
-            var start = await Store_.Post("auth/start", new { device = host, os = os, app = "RenmeLin Desktop", version = Program.Version }, cts.Token);
+            var start = await StoreApi.Post("auth/start", new { device = host, os = os, app = "RenmeLin Desktop", version = Program.Version }, cts.Token);
             var code = start["code"]!.ToString();
             var secret = start["secret"]!.ToString();
             var url = start["url"]!.ToString();
@@ -536,7 +536,7 @@ public sealed class Controller
                 // Polls every 2 seconds. Cancellation here ends the loop quietly via the
                 // OperationCanceledException catch.
                 await Task.Delay(2000, cts.Token);
-                var poll = await Store_.Post("auth/poll", new { code, secret }, cts.Token);
+                var poll = await StoreApi.Post("auth/poll", new { code, secret }, cts.Token);
                 // Any poll reply without a "pending" field is taken as success and must carry a
                 // token.
                 if (poll["pending"] == null)
@@ -570,7 +570,7 @@ public sealed class Controller
     {
         try
         {
-            var lib = await Store_.Get("library");
+            var lib = await StoreApi.Get("library");
             // Items with no order id all collapse into one "" entry.
             return (lib["items"] as JsonArray ?? new JsonArray()).Select(x => x?["order"]?.ToString() ?? "").ToHashSet();
         }
@@ -589,7 +589,7 @@ public sealed class Controller
             {
                 // With no baseline yet, this poll's orders become it.
                 if (_knownOrders is null) { _knownOrders = await OrderIds(); continue; }
-                var lib = await Store_.Get("library");
+                var lib = await StoreApi.Get("library");
                 var items = lib["items"] as JsonArray ?? new JsonArray();
                 var fresh = items.Where(x => !(_knownOrders ?? new HashSet<string>()).Contains(x?["order"]?.ToString() ?? "")).ToList();
                 if (fresh.Count > 0)
@@ -618,11 +618,11 @@ public sealed class Controller
     {
         // Guards against overlapping passes. The timer, the delayed first run and "check now" can
         // all arrive together. A second caller returns at once, with no toast even when manual.
-        if (_watching || !Store_.Configured) return;
+        if (_watching || !StoreApi.Configured) return;
         _watching = true;
         try
         {
-            var store = await Store_.Get("home");
+            var store = await StoreApi.Get("home");
 
             // A flash sale we haven't told them about.
             if (store["flash"] is JsonObject f)
@@ -655,7 +655,7 @@ public sealed class Controller
                 {
                     try
                     {
-                        var det = await Store_.Get("products/" + Uri.EscapeDataString(w.slug));
+                        var det = await StoreApi.Get("products/" + Uri.EscapeDataString(w.slug));
                         var p = det["product"];
                         // If the product has no price, the stored wish price is used. That is
                         // never below low, so no notice follows.
@@ -683,7 +683,7 @@ public sealed class Controller
             // New downloads for games already on this PC.
             if (SignedIn && Prefs.NotifyUpdates)
             {
-                var lib = await Store_.Get("library");
+                var lib = await StoreApi.Get("library");
                 foreach (var item in (lib["items"] as JsonArray ?? new JsonArray()))
                 {
                     var pid = item?["product"]?.ToString() ?? "";
